@@ -1,0 +1,6 @@
+namespace Rendario.Infra.LogViewer.Interfaces
+{
+    public interface IUiLoggerWithUserInput : IUiLogger, IUserInput
+    {
+    }
+}
