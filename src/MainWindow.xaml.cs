@@ -22,6 +22,7 @@ using Rendario.Infra.LogViewer.Controls.Timeline;
 using Rendario.Infra.LogViewer.Dialogs;
 using Rendario.Infra.LogViewer.Interfaces;
 using static Rendario.Infra.LogViewer.Controls.Timeline.TimeLine;
+using RefreshEventArgs = Rendario.Infra.LogViewer.Classes.RefreshEventArgs;
 
 namespace Rendario.Infra.LogViewer
 {
@@ -42,6 +43,11 @@ namespace Rendario.Infra.LogViewer
       logFilesView.ItemsSource = vm.LogManager.LogFileList;
 
       tmTimeLine.Manager = vm.LogManager;
+      tmTimeLine.TimeChanged += tm_TimeChanged;
+      tmTimeLine.LogFileClicked += tm_LogFileClicked;
+      tmTimeLine.CancelAutoRefresh += tm_CancelAutoRefresh;
+      tmTimeLine.SuspendRefresh += tm_SuspendRefresh;
+      tmTimeLine.ResumeRefresh += tm_ResumeRefresh;
       SetInputGestures();
 
       upToDateItems = new Dictionary<string, int>();
@@ -665,8 +671,7 @@ namespace Rendario.Infra.LogViewer
     private void delayHighlightTimer_Tick(object sender, EventArgs e)
     {
       delayHighlightTimer.Stop();
-      MakeUpToDateItemsReady();
-      HighlightsHelper(logMessagesView);
+      Dispatcher.BeginInvoke(new Action(() => { MakeUpToDateItemsReady(); HighlightsHelper(logMessagesView); }));
     }
 
     public void HighlightsHelper(DependencyObject obj)
@@ -2114,6 +2119,20 @@ namespace Rendario.Infra.LogViewer
     public void FocusOnMessagesView()
     {
       logMessagesView.Focus();
+    }
+  }
+
+  // Converts a message severity into its icon (SeverityImageTemplate)
+  public class SeverityIconConverter : IValueConverter
+  {
+    public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+    {
+      return value is uint severity ? SeverityIcons.GetIconImage(severity) : null;
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+    {
+      throw new NotSupportedException();
     }
   }
 }

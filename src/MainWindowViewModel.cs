@@ -191,8 +191,8 @@ namespace Rendario.Infra.LogViewer
                 }
                 else
                 {
-                    currentFilter.ApplicationMsgFilter = new BinaryExpression(filter, BinaryOperator.Or, currentFilter.ApplicationMsgFilter, FilterType.Include);
-                    currentFilter.InfrastructureMsgFilter = new BinaryExpression(filter, BinaryOperator.Or, currentFilter.InfrastructureMsgFilter, FilterType.Include);
+                    currentFilter.ApplicationMsgFilter = new BinaryExpression(filter, BinaryOperator.And, currentFilter.ApplicationMsgFilter, FilterType.Include);
+                    currentFilter.InfrastructureMsgFilter = new BinaryExpression(filter, BinaryOperator.And, currentFilter.InfrastructureMsgFilter, FilterType.Include);
                 }
             }
 

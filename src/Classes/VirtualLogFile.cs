@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using Rendario.Infra.LogReader;
 
 namespace Rendario.Infra.LogViewer.Classes
@@ -17,7 +18,7 @@ namespace Rendario.Infra.LogViewer.Classes
         private bool isChecked = true;
         private List<Tuple<DateTime, DateTime>> continousIntervals = new List<Tuple<DateTime, DateTime>>();
 
-        private static readonly PropertyChangedEventArgs LogFilePropertyName = new PropertyChangedEventArgs("LogFile");
+        private static readonly PropertyChangedEventArgs AllPropertiesChanged = new PropertyChangedEventArgs(string.Empty);
         
         public VirtualLogFile(LogFile logFile)
         {
@@ -95,10 +96,20 @@ namespace Rendario.Infra.LogViewer.Classes
 
         public LogFile LogFile { get; set; }
 
+        public string Name => Path.GetFileName(LogFile.FileName);
+
+        public DateTime FirstMessageTime => LogFile.MinDateTime;
+
+        public DateTime LastMessageTime => LogFile.MaxDateTime;
+
+        public int NumOfMessages => LogFile.NumOfMessages;
+
+        public bool IsOnline => ActiveLogFiles.GetActiveFiles().Contains(LogFile.FileName);
+
         public void NotifyChanged()
         {
-            // Reuses one cached event-args instance for LogFile notifications.
-            OnPropertyChanged(LogFilePropertyName);
+            // Reuses one cached event-args instance; its empty name refreshes LogFile and the values read from it.
+            OnPropertyChanged(AllPropertiesChanged);
         }
 
         protected void OnPropertyChanged(PropertyChangedEventArgs e)
