@@ -48,6 +48,11 @@ namespace Rendario.Infra.LogViewer.Classes
                 }
             }
 
+            public override string ToString()
+            {
+                return Name;
+            }
+
             public bool? State
             {
                 get { return state; }

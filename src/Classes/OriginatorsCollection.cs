@@ -23,6 +23,11 @@ namespace Rendario.Infra.LogViewer.Classes
         get { return originator; }
       }
 
+      public override string ToString()
+      {
+        return originator;
+      }
+
       public void UpdateState( bool st )
       {
         if( state.HasValue )

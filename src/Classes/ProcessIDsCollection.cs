@@ -159,6 +159,11 @@ namespace Rendario.Infra.LogViewer.Classes
         }
       }
 
+      public override string ToString()
+      {
+        return this.pidName;
+      }
+
       public void UpdateState(bool st)
       {
         if (state.HasValue && state.Value != st)

@@ -145,6 +145,11 @@ namespace Rendario.Infra.LogViewer.Classes
         }
       }
 
+      public override string ToString()
+      {
+        return this.tidName;
+      }
+
       public uint ThreadID
       {
         get

@@ -107,6 +107,7 @@ namespace Rendario.Infra.LogViewer.Controls
             Binding sourceBinding = new Binding(".");
             sourceBinding.Source = this.wrapper.ThreadIDs.BindingSource;
             this.threadIDsView.SetBinding(ItemsControl.ItemsSourceProperty, sourceBinding);
+            this.threadIDsCollectionView = CollectionViewSource.GetDefaultView(this.wrapper.ThreadIDs.BindingSource);
         }
         private void ThreadsListViewPreviewKeyDown(object sender, KeyEventArgs e)
         {

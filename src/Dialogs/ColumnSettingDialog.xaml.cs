@@ -6,6 +6,8 @@
  * edit by moving focus away, and Return in the list presses OK.
  */
 using System;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Windows.Data;
 using System.Windows;
@@ -29,6 +31,10 @@ namespace Rendario.Infra.LogViewer.Dialogs
         /// This is the list the caller passed in, not a copy, so every edit here alters it.
         /// </summary>
         private LogHeaderList logHeaders;
+        /// <summary>
+        /// The rows of the list: the headers without the bookmark header, in their order.
+        /// </summary>
+        private ObservableCollection<LogHeader> listHeaders = new ObservableCollection<LogHeader>();
         private ListViewDragDropManager<LogHeader> dragMgr;
 
         public ColumnSettingDialog(LogHeaderList headers, uint refreshFrequency)
@@ -40,7 +46,9 @@ namespace Rendario.Infra.LogViewer.Dialogs
 
             logHeaderListView.SelectionChanged += LogHeaderListViewSelectionChanged;
             // The list shows every header except the one bound to IsBookmarked.
-            logHeaderListView.ItemsSource = from h in logHeaders where !h.BindName.Equals("IsBookmarked") select h;
+            FillListHeaders();
+            listHeaders.CollectionChanged += ListHeadersCollectionChanged;
+            logHeaderListView.ItemsSource = listHeaders;
             this.contentCtrl.Content = this.logHeaders;
             // The selection handler is attached before this line, so this first selection also
             // sets the move buttons' enabled state.
@@ -68,8 +76,36 @@ namespace Rendario.Infra.LogViewer.Dialogs
 
             // With five headers, index 4 disables Move Down and index 0 disables Move Up; no
             // selection (-1) disables both.
-            this.MoveDownButton.IsEnabled = (index >= 0) && (index < this.logHeaders.Count - 1);
-            this.MoveUpButton.IsEnabled = (index > 0) && (index < this.logHeaders.Count);
+            this.MoveDownButton.IsEnabled = (index >= 0) && (index < this.listHeaders.Count - 1);
+            this.MoveUpButton.IsEnabled = (index > 0) && (index < this.listHeaders.Count);
+        }
+
+        private void FillListHeaders()
+        {
+            this.listHeaders.Clear();
+            foreach (LogHeader header in this.logHeaders.Where(h => !h.BindName.Equals("IsBookmarked")))
+            {
+                this.listHeaders.Add(header);
+            }
+        }
+
+        private void ListHeadersCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.Action != NotifyCollectionChangedAction.Move)
+            {
+                return;
+            }
+
+            // A move in the list, by button or drag, is written back to the caller's list: its
+            // non-bookmark slots take the list's order, and the bookmark header keeps its slot.
+            int next = 0;
+            for (int i = 0; i < this.logHeaders.Count; i++)
+            {
+                if (!this.logHeaders[i].BindName.Equals("IsBookmarked"))
+                {
+                    this.logHeaders[i] = this.listHeaders[next++];
+                }
+            }
         }
 
         private void MoveUpButton_Click(object sender, RoutedEventArgs e)
@@ -80,26 +116,22 @@ namespace Rendario.Infra.LogViewer.Dialogs
                 return;
             }
 
-            LogHeader header = this.logHeaders[index];
-            // Removes the header and reinserts it one slot earlier, then reselects it so the
-            // selection follows; for example, index 3 becomes 2.
-            this.logHeaders.RemoveAt(index);
-            this.logHeaders.Insert(index - 1, header);
+            // Moves the header one slot earlier, then reselects it so the selection follows; for
+            // example, index 3 becomes 2.
+            this.listHeaders.Move(index, index - 1);
             this.logHeaderListView.SelectedIndex = index - 1;
         }
 
         private void MoveDownButton_Click(object sender, RoutedEventArgs e)
         {
             int index = this.logHeaderListView.SelectedIndex;
-            if (index == this.logHeaders.Count - 1)
+            if (index == this.listHeaders.Count - 1)
             {
                 return;
             }
 
-            LogHeader header = this.logHeaders[index];
             // Same move in the other direction: index 1 becomes 2, and the selection follows.
-            this.logHeaders.RemoveAt(index);
-            this.logHeaders.Insert(index + 1, header);
+            this.listHeaders.Move(index, index + 1);
             this.logHeaderListView.SelectedIndex = index + 1;
         }
 
@@ -124,6 +156,7 @@ namespace Rendario.Infra.LogViewer.Dialogs
         private void ResetButton_Click(object sender, RoutedEventArgs e)
         {
             this.logHeaders.SetDefaultColumnHeader();
+            FillListHeaders();
         }
 
         private void PixelTextBox_KeyDown(object sender, KeyEventArgs e)

@@ -24,7 +24,7 @@ namespace Rendario.Infra.LogViewer.Dialogs
 		public FindDialog(SearchImpl searchImpl, LogHeaderList logHeaders) : this()
 		{
 			this.searchImpl = searchImpl;
-			logHeaderListView.ItemsSource = logHeaders.Where(h => h.IsVisible && !h.BindName.Equals("IsBookmarked") && !h.BindName.Equals("Type") && !h.BindName.Equals("File") && !h.BindName.Equals("IsBookmarked") && !h.BindName.Equals("SeverityIcon") && !h.BindName.Equals("IndexEx"));
+			logHeaderListView.ItemsSource = logHeaders.Where(h => h.IsVisible && !h.BindName.Equals("IsBookmarked") && !h.BindName.Equals("MessageType") && !h.BindName.Equals("LogFileName") && !h.BindName.Equals("IsBookmarked") && !h.BindName.Equals("SeverityIcon") && !h.BindName.Equals("IndexEx"));
 
             var checkLogHeaders = logHeaderListView.Items.SourceCollection;
             foreach(LogHeader lh in checkLogHeaders)
