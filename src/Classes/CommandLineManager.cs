@@ -407,7 +407,7 @@ namespace Rendario.Infra.LogViewer.Classes
       uint category = CategoriesCollection.GetIDByName(StripInclude(item));
       if (!include)
       {
-       manager.Severities[sev] = manager.Severities[sev] ^ category;
+       manager.Severities[sev] = manager.Severities[sev] & ~category;
       }
      }
      catch (System.Exception)
@@ -448,10 +448,9 @@ namespace Rendario.Infra.LogViewer.Classes
     "LogViewer [files, folders and wildcards...] [options]\n\n" +
     "file.log, folder (all *.log files below it), logs\\cV*.log (a wildcard), -files=a.log;b.log\n   the files to open\n" +
     "-proc=1200;1300\n   show only these process IDs\n" +
-    "-severity=Fatal;Error;Warning;Informational\n   show only these severities\n" +
-    "-cat=CAT_ALL;-CAT_STARTUP;+CAT_PROCESS\n   categories for the severities of -severity= (a leading - excludes, + or nothing includes)\n" +
+    "-severity=Fatal;Error;Warning;Informational with -cat=CAT_ALL;-CAT_STARTUP;+CAT_PROCESS\n   show only these severities, in these categories (a leading - excludes, + or nothing includes)\n" +
     "-origin=Name1;Name2\n   show only these originators\n" +
-    "-include=text, -exclude=text\n   show only messages that contain, or do not contain, the text (case-insensitive; RegEx:pattern makes it a regular expression)\n" +
+    "-include=text, -exclude=text\n   show only application messages that contain, or do not contain, the text (case-insensitive; RegEx:pattern makes it a regular expression)\n" +
     "-?, /?, -help\n   show this help",
     "LogViewer command line", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
    return true;

@@ -356,7 +356,7 @@ namespace Rendario.Infra.LogViewer.Dialogs
                     if ((be = ((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Right as BinaryExpression) != null)
                     {
                         if (be.Left is MessageTextFilter)
-                            filter.LogFilter.ApplicationMsgFilter = ((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Left;
+                            filter.LogFilter.ApplicationMsgFilter = new BinaryExpression(((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Left, BinaryOperator.And, be.Right, FilterType.NoneFilter);
                     }
                     else if ((mf = ((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Right as MessageTextFilter) != null)
                     {
