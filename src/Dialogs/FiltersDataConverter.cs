@@ -23,7 +23,7 @@ namespace Rendario.Infra.LogViewer.Dialogs
         {
             filter.CaseSensitive = data.CaseSensitive;
             filter.UseRegex = data.UseRegex;
-            filter.Pattern = data.Pattern;
+            filter.Pattern = data.IsIncludeFilter ? data.Pattern : data.PatternExclude;
             filter.FilterType = data.IsIncludeFilter ? FilterType.Include : FilterType.Exclude;
         }
         #endregion
