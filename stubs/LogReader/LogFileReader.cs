@@ -42,17 +42,6 @@ namespace Rendario.Infra.LogReader
             }
         }
 
-        internal bool IsMemoryMapped
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return isMemoryMapped;
-                }
-            }
-        }
-
         /// <summary>
         /// Reads the whole file and returns its LogFile, or the same LogFile if the path is open
         /// already. Throws if the file cannot be read. Its messages join the view at the next
