@@ -69,8 +69,7 @@ namespace Rendario.Infra.LogViewer.Tests
             {
                 manager.FilterSpec[file.LogFile] = onStart.CreateFilter(file.LogFile.GetOriginatorsUniqueValues(), file.LogFile.GetProcessThreadIDs());
             }
-            manager.LogFileReader.SetFilter(manager.FilterSpec);
-            return TestLog.Rows(manager);
+            return TestLog.Filtered(manager);
         }
     }
 }

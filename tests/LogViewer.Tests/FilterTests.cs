@@ -34,19 +34,19 @@ namespace Rendario.Infra.LogViewer.Tests
             var notids = new HashSet<Tuple<uint, uint>>();
 
             Edit(manager, file).UpdateOriginatorsFilters(new HashSet<string> { "Alpha" }, new HashSet<string> { "Beta" });
-            Assert.Equal(new[] { "a1", "a3", "i5" }, Apply(manager));
+            Assert.Equal(new[] { "a1", "a3", "i5" }, TestLog.Filtered(manager));
 
             SimpleFileFilter reopened = Edit(manager, file);
             Assert.Equal(new[] { "Beta" }, reopened.OriginatorsSets.Item1.Distinct());
             reopened.UpdateOriginatorsFilters(new HashSet<string> { "Beta" }, none);
             reopened.UpdateProcessThreadsFilter(nopids, new HashSet<uint> { 1300 }, notids, new HashSet<Tuple<uint, uint>> { Tuple.Create(1200u, 2u) });
-            Assert.Equal(new[] { "a1", "i4", "i5" }, Apply(manager));
+            Assert.Equal(new[] { "a1", "i4", "i5" }, TestLog.Filtered(manager));
 
             SimpleFileFilter third = Edit(manager, file);
             third.UpdateProcessThreadsFilter(new HashSet<uint> { 1300 }, nopids, new HashSet<Tuple<uint, uint>> { Tuple.Create(1200u, 2u) }, notids);
             third.LoggingCategoryMasks.AdjustMask(0, 2048, false);
             third.UpdateSeverityCategoryFilter();
-            Assert.Equal(new[] { "b2", "a3", "i4", "i5" }, Apply(manager));
+            Assert.Equal(new[] { "b2", "a3", "i4", "i5" }, TestLog.Filtered(manager));
         }
 
         [Fact]
@@ -128,12 +128,6 @@ namespace Rendario.Infra.LogViewer.Tests
         private static SimpleFileFilter Edit(LogManager manager, LogFile file)
         {
             return new SimpleFileFilter(file, manager.FilterSpec.GetLogFilterT<SimpleLogFilter>(file));
-        }
-
-        private static List<string> Apply(LogManager manager)
-        {
-            manager.LogFileReader.SetFilter(manager.FilterSpec);
-            return TestLog.Rows(manager);
         }
 
         /// <summary>The window's logger; it gives no current row, so the updater thread never refreshes.</summary>

@@ -61,6 +61,13 @@ namespace Rendario.Infra.LogViewer.Tests
             return manager.MessageList.Select(row => row.Data.Message).ToList();
         }
 
+        /// <summary>Hands the manager's FilterSpec to the reader, then returns the rows as Rows does.</summary>
+        public static List<string> Filtered(LogManager manager)
+        {
+            manager.LogFileReader.SetFilter(manager.FilterSpec);
+            return Rows(manager);
+        }
+
         public void Dispose()
         {
             Directory.Delete(Folder, true);
