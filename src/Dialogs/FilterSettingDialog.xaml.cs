@@ -353,10 +353,15 @@ namespace Rendario.Infra.LogViewer.Dialogs
                 {
                     BinaryExpression be;
                     MessageTextFilter mf;
+                    // the time window stays on the left, where SetTimefilter finds it
+                    DateTimeFilter window = ((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Left as DateTimeFilter;
+                    if (window != null)
+                        filter.LogFilter.ApplicationMsgFilter = ((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Right;
                     if ((be = ((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Right as BinaryExpression) != null)
                     {
                         if (be.Left is MessageTextFilter)
-                            filter.LogFilter.ApplicationMsgFilter = new BinaryExpression(((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Left, BinaryOperator.And, be.Right, FilterType.NoneFilter);
+                            filter.LogFilter.ApplicationMsgFilter = be.Right is MessageTextFilter ? ((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Left
+                                : new BinaryExpression(((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Left, BinaryOperator.And, be.Right, FilterType.NoneFilter);
                     }
                     else if ((mf = ((BinaryExpression)filter.LogFilter.ApplicationMsgFilter).Right as MessageTextFilter) != null)
                     {
@@ -391,6 +396,8 @@ namespace Rendario.Infra.LogViewer.Dialogs
                         filter.LogFilter.ApplicationMsgFilter = new BinaryExpression(filter.LogFilter.ApplicationMsgFilter,
                             BinaryOperator.And, msgFlt, FilterType.Include);
                     }
+                    if (window != null)
+                        filter.LogFilter.ApplicationMsgFilter = new BinaryExpression(window, BinaryOperator.And, filter.LogFilter.ApplicationMsgFilter, FilterType.Include);
 
                     filter.UpdateOriginatorsFilters(originatorInclude, originatorExclude);
                     filter.UpdateSeverityCategoryFilter();

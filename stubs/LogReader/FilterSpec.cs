@@ -56,7 +56,10 @@ namespace Rendario.Infra.LogReader
             filters.Remove(f.FileName);
         }
 
-        /// <summary>The entry if it is a T; otherwise a new T, stored as the entry.</summary>
+        /// <summary>
+        /// The entry if it is a T; otherwise a new T, stored as the entry. A non-empty entry of
+        /// another type (a time window) stays on the left of each of the new T's expressions.
+        /// </summary>
         public T GetLogFilterT<T>(LogFile f) where T : LogFilter, new()
         {
             LogFilter filter;
@@ -66,8 +69,19 @@ namespace Rendario.Infra.LogReader
             }
 
             var created = new T();
+            if (filter != null && !filter.IsEmptyFilter)
+            {
+                created.ApplicationMsgFilter = Combine(filter.ApplicationMsgFilter, created.ApplicationMsgFilter);
+                created.InfrastructureMsgFilter = Combine(filter.InfrastructureMsgFilter, created.InfrastructureMsgFilter);
+            }
+
             filters[f.FileName] = created;
             return created;
+        }
+
+        private static FilterExpression Combine(FilterExpression entry, FilterExpression created)
+        {
+            return entry == null ? created : new BinaryExpression(entry, BinaryOperator.And, created);
         }
 
         /// <summary>Looks up an entry without creating one.</summary>

@@ -2,7 +2,7 @@
  * Stand-in for the absent LogReaderAPI.NET assembly (Rendario.Infra.LogReader), written from its
  * callers in the viewer. This file holds the filter expressions and LogFilter.
  *
- * Evaluation: a leaf first computes its raw match; notFilter and Exclude negate it, every other
+ * Evaluation: a leaf first computes its raw match; Exclude (and notFilter, its alias) negates it, every other
  * FilterType keeps it. On OriginatorFilter and ProcessThreadFilter, ArrowFilter means the sets
  * list excluded values. A text filter with an empty pattern and an unset DateTimeFilter pass
  * everything whatever their type. And/BinaryAnd are logical AND, Or is logical OR.
@@ -20,11 +20,11 @@ namespace Rendario.Infra.LogReader
     {
         NoneFilter,
         ArrowFilter,
-        notFilter,
         Accept,
         Exclusive,
         Include,
         Exclude,
+        notFilter = Exclude,
     }
 
     public enum BinaryOperator
@@ -53,7 +53,7 @@ namespace Rendario.Infra.LogReader
             }
 
             bool match = Match(message);
-            return (FilterType == FilterType.notFilter || FilterType == FilterType.Exclude) ? !match : match;
+            return FilterType == FilterType.Exclude ? !match : match;
         }
 
         /// <summary>True for a leaf that lets every message through.</summary>

@@ -50,7 +50,7 @@ namespace Rendario.Infra.LogViewer.Tests
         }
 
         [Fact]
-        public void TimeWindow_NarrowsAFilteredFile_AndAMovedWindowReplacesTheOldOne()
+        public void TimeWindow_NarrowsAFilteredFile_OutlivesTheFilterDialog_AndAMovedWindowReplacesTheOldOne()
         {
             var vm = new MainWindowViewModel(new Ui(), null, null, new string[0], null);
             LogManager manager = vm.LogManager;
@@ -59,12 +59,16 @@ namespace Rendario.Infra.LogViewer.Tests
             {
                 LogFile filtered = TestLog.Open(manager, log.Write("a.log",
                     TestLog.App(0, "Alpha", 1, 1, "a0"), TestLog.App(10, "Beta", 1, 1, "b10"), TestLog.App(20, "Alpha", 1, 1, "a20"), TestLog.App(30, "Alpha", 1, 1, "a30")));
-                TestLog.Open(manager, log.Write("b.log", TestLog.App(1, "C", 1, 1, "c1"), TestLog.App(15, "C", 1, 1, "c15")));
+                LogFile plain = TestLog.Open(manager, log.Write("b.log", TestLog.App(1, "C", 1, 1, "c1"), TestLog.App(15, "C", 1, 1, "c15")));
                 manager.FilterSpec[filtered] = CommandLineManager.InitStartingFilter(new[] { "-origin=Alpha" })
                     .CreateFilter(filtered.GetOriginatorsUniqueValues(), filtered.GetProcessThreadIDs());
 
                 vm.SetTimefilter(TestLog.Day.AddSeconds(5), TestLog.Day.AddSeconds(25));
                 Assert.Equal(new[] { "c15", "a20" }, TestLog.Rows(manager));
+
+                // The filter dialog opening the file that has no filter of its own keeps the window.
+                Edit(manager, plain);
+                Assert.Equal(new[] { "c15", "a20" }, TestLog.Filtered(manager));
 
                 vm.SetTimefilter(TestLog.Day, TestLog.Day.AddSeconds(35));
                 Assert.Equal(new[] { "a0", "c1", "c15", "a20", "a30" }, TestLog.Rows(manager));
