@@ -163,7 +163,7 @@ namespace Rendario.Infra.LogViewer.Classes
         /// <summary>
         /// Scope guard used with using: the constructor suspends refresh on the updater thread and
         /// Dispose resumes it, even when the block throws. When the manager's Suspended flag was
-        /// set at construction, Dispose leaves refresh paused instead of resuming it.
+        /// set at construction, refresh is already paused: it neither suspends nor resumes.
         /// </summary>
         private class RefreshHelper : IDisposable
         {
@@ -174,7 +174,10 @@ namespace Rendario.Infra.LogViewer.Classes
             {
                 this.suspended = suspended;
                 updaterThread = thread;
-                updaterThread.SuspendRefresh(forceAutoScroll, fileRefreshRequired);
+                if (!suspended)
+                {
+                    updaterThread.SuspendRefresh(forceAutoScroll, fileRefreshRequired);
+                }
             }
 
             public void Dispose()

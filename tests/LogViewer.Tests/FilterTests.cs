@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Rendario.Infra.LogReader;
 using Rendario.Infra.LogViewer.Classes;
 using Rendario.Infra.LogViewer.Interfaces;
@@ -80,6 +82,42 @@ namespace Rendario.Infra.LogViewer.Tests
         }
 
         [Fact]
+        public void TimeWindowSetAtTheEndOfAMarkerDrag_LeavesPeriodicRefreshRunning()
+        {
+            var ui = new Ui { HasOpenFiles = true };
+            var vm = new MainWindowViewModel(ui, null, null, new string[0], null);
+            LogManager manager = vm.LogManager;
+            var updater = new UiUpdater(ui, manager, ui);
+            var refreshes = new BlockingCollection<RefreshEventArgs>();
+            updater.RefreshManagerEvent += refreshes.Add;
+            string path = log.Write("a.log", TestLog.App(1, "A", 1, 1, "a1"), TestLog.App(2, "A", 1, 1, "a2"));
+            TestLog.Open(manager, path);
+            manager.RunUpdaterThread(updater);
+            try
+            {
+                manager.SetAutoRefresh(true);
+                vm.SuspendRefresh(true);
+                Thread.Sleep(300);
+                vm.SetTimefilter(TestLog.Day, TestLog.Day.AddHours(1));
+                vm.ResumeRefresh();
+                RefreshEventArgs args;
+                while (refreshes.TryTake(out args, TimeSpan.FromSeconds(10)) && !args.SetDefaultCursor)
+                {
+                }
+
+                log.Append(path, TestLog.App(3, "A", 1, 1, "a3"));
+                while (refreshes.TryTake(out args, TimeSpan.FromSeconds(10)) && args.NumOfMessages < 3)
+                {
+                }
+                Assert.Equal(3, args?.NumOfMessages);
+            }
+            finally
+            {
+                manager.StopUpdaterThread();
+            }
+        }
+
+        [Fact]
         public void Find_GoesForwardAndBackOnEachSearchedColumn_AndABadRegexThrows()
         {
             var manager = new LogManager();
@@ -134,9 +172,11 @@ namespace Rendario.Infra.LogViewer.Tests
             return new SimpleFileFilter(file, manager.FilterSpec.GetLogFilterT<SimpleLogFilter>(file));
         }
 
-        /// <summary>The window's logger; it gives no current row, so the updater thread never refreshes.</summary>
+        /// <summary>The window's logger; unless HasOpenFiles is set it gives no current row, so the updater thread never refreshes.</summary>
         private sealed class Ui : IUiLoggerWithUserInput, ICurrentIndexProvider
         {
+            public bool HasOpenFiles { get; set; }
+
             public void ReportError(string format, params object[] parameters)
             {
             }
@@ -152,7 +192,7 @@ namespace Rendario.Infra.LogViewer.Tests
 
             public CurrentIndexEventArgs GetCurrentIndex()
             {
-                return null;
+                return HasOpenFiles ? new CurrentIndexEventArgs(0) : null;
             }
         }
     }
