@@ -43,6 +43,7 @@ namespace Rendario.Infra.LogViewer
       logFilesView.ItemsSource = vm.LogManager.LogFileList;
 
       tmTimeLine.Manager = vm.LogManager;
+      tmTimeLine.AutoMoveTimelineAndUpdateSettings(inSettings.IsAutoScrollEnabled, inSettings.AutoRefresh);
       tmTimeLine.TimeChanged += tm_TimeChanged;
       tmTimeLine.LogFileClicked += tm_LogFileClicked;
       tmTimeLine.CancelAutoRefresh += tm_CancelAutoRefresh;
@@ -968,7 +969,7 @@ namespace Rendario.Infra.LogViewer
         try
         {
           if (File.Exists(file))
-            Process.Start(file);
+            Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
         }
         catch (Exception ex)
         {
@@ -1441,8 +1442,8 @@ namespace Rendario.Infra.LogViewer
         NotifyOnTargetUpdated = true,
       };
       cbLastPeriod.ItemsSource = Helpers.timeList;
-      cbLastPeriod.SetBinding(Selector.SelectedItemProperty, bindingLast);
       cbLastPeriod.SelectedIndex = 1;
+      cbLastPeriod.SetBinding(Selector.SelectedItemProperty, bindingLast);
 
       var bindingLastPV = new Binding("LastPeriodValue")
       {
@@ -1463,8 +1464,8 @@ namespace Rendario.Infra.LogViewer
         NotifyOnTargetUpdated = true,
       };
       cbOffsetForward.ItemsSource = Helpers.timeList;
-      cbOffsetForward.SetBinding(Selector.SelectedItemProperty, bindingOffsetForward);
       cbOffsetForward.SelectedIndex = 1;
+      cbOffsetForward.SetBinding(Selector.SelectedItemProperty, bindingOffsetForward);
 
       var bindingOffsetForwardValue = new Binding("OffsetForwardValue")
       {
@@ -1485,8 +1486,8 @@ namespace Rendario.Infra.LogViewer
         NotifyOnTargetUpdated = true,
       };
       cbOffsetBackward.ItemsSource = Helpers.timeList;
-      cbOffsetBackward.SetBinding(Selector.SelectedItemProperty, bindingOffsetBackward);
       cbOffsetBackward.SelectedIndex = 1;
+      cbOffsetBackward.SetBinding(Selector.SelectedItemProperty, bindingOffsetBackward);
 
       var bindingOffsetBackwardValue = new Binding("OffsetBackwardValue")
       {
