@@ -150,7 +150,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
             else if (singleThousandthOfASecond >= MinimumUnitWidth)
                 DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second) - StartDate).TotalHours * UnitSize, TimeSpan.FromMilliseconds(1000), singleThousandthOfASecond, SecondsLineBrush);
             else if (singleMinuteHalfSecond >= MinimumUnitWidth)
-                DrawIncrementLines(grid, StartDate.Minute <= 30 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 30) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1), ((StartDate.Minute <= 30 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 30) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(0, 0, 30), singleMinuteHalfSecond, SecondsLineBrush);
+                DrawIncrementLines(grid, StartDate.Second <= 30 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 30) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1), ((StartDate.Second <= 30 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 30) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(0, 0, 30), singleMinuteHalfSecond, SecondsLineBrush);
             else if (singleMinute >= MinimumUnitWidth)
                 DrawIncrementLines(grid, StartDate.Second == 0 ? (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0)) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1), ((StartDate.Second == 0 ? (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0)) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(0, 1, 0), singleMinute, MinuteLineBrush);
             else if (singleQuarterAnHour >= MinimumUnitWidth)
@@ -162,14 +162,14 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
             else if (singleHalfDay >= MinimumUnitWidth)
                 DrawIncrementLines(grid, StartDate.Hour <= 12 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 12, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0).AddDays(1), ((StartDate.Hour <= 12 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 12, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0).AddDays(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(12, 0, 0), singleHalfDay, HourLineBrush, 0, true);
             else if (singleDay >= MinimumUnitWidth)
-                DrawIncrementLines(grid, StartDate.Minute == 0 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0).AddDays(1), ((StartDate.Minute == 0 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0).AddDays(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(1, 0, 0, 0), singleDay, HourLineBrush, 0, true);
+                DrawIncrementLines(grid, StartDate.Hour == 0 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0).AddDays(1), ((StartDate.Hour == 0 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, 0, 0, 0).AddDays(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(1, 0, 0, 0), singleDay, HourLineBrush, 0, true);
             else if (singleWeek >= MinimumUnitWidth)
-                DrawIncrementLines(grid, StartDate.Day <= 7 ? new DateTime(StartDate.Year, StartDate.Month, 7, 0, 0, 0) : StartDate.Day <= 14 ? new DateTime(StartDate.Year, StartDate.Month, 14, 0, 0, 0) : StartDate.Day <= 21 ? new DateTime(StartDate.Year, StartDate.Month, 21, 0, 0, 0) : StartDate.Day <= 28 ? new DateTime(StartDate.Year, StartDate.Month, 28, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0), ((StartDate.Day <= 7 ? new DateTime(StartDate.Year, StartDate.Month, 7, 0, 0, 0) : StartDate.Day <= 14 ? new DateTime(StartDate.Year, StartDate.Month, 14, 0, 0, 0) : StartDate.Day <= 21 ? new DateTime(StartDate.Year, StartDate.Month, 21, 0, 0, 0) : StartDate.Day <= 28 ? new DateTime(StartDate.Year, StartDate.Month, 28, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0)) - StartDate).TotalHours * UnitSize, new TimeSpan(7, 0, 0, 0), singleWeek, DayLineBrush, 1, true);
+                DrawIncrementLines(grid, StartDate.Day <= 7 ? new DateTime(StartDate.Year, StartDate.Month, 7, 0, 0, 0) : StartDate.Day <= 14 ? new DateTime(StartDate.Year, StartDate.Month, 14, 0, 0, 0) : StartDate.Day <= 21 ? new DateTime(StartDate.Year, StartDate.Month, 21, 0, 0, 0) : StartDate.Day <= 28 ? new DateTime(StartDate.Year, StartDate.Month, 28, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0).AddMonths(1), ((StartDate.Day <= 7 ? new DateTime(StartDate.Year, StartDate.Month, 7, 0, 0, 0) : StartDate.Day <= 14 ? new DateTime(StartDate.Year, StartDate.Month, 14, 0, 0, 0) : StartDate.Day <= 21 ? new DateTime(StartDate.Year, StartDate.Month, 21, 0, 0, 0) : StartDate.Day <= 28 ? new DateTime(StartDate.Year, StartDate.Month, 28, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0).AddMonths(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(7, 0, 0, 0), singleWeek, DayLineBrush, 1, true);
 
             else if (singleMonth >= MinimumUnitWidth)
-                DrawIncrementLines(grid, StartDate.Minute == 0 ? new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0).AddMonths(1), ((StartDate.Minute == 0 ? new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0).AddMonths(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(30, 0, 0, 0), singleMonth, HourLineBrush, 12, true);
+                DrawIncrementLines(grid, StartDate.Day == 1 && StartDate.TimeOfDay == TimeSpan.Zero ? new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0).AddMonths(1), ((StartDate.Day == 1 && StartDate.TimeOfDay == TimeSpan.Zero ? new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0) : new DateTime(StartDate.Year, StartDate.Month, 1, 0, 0, 0).AddMonths(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(30, 0, 0, 0), singleMonth, HourLineBrush, 12, true);
             else if (singleYear >= MinimumUnitWidth)
-                DrawIncrementLines(grid, StartDate.AddYears(1).Date, (StartDate.AddYears(1).Date - StartDate).TotalHours * UnitSize, new TimeSpan(365, 0, 0, 0), singleYear, DayLineBrush, 1, true);
+                DrawIncrementLines(grid, StartDate.DayOfYear == 1 && StartDate.TimeOfDay == TimeSpan.Zero ? new DateTime(StartDate.Year, 1, 1, 0, 0, 0) : new DateTime(StartDate.Year, 1, 1, 0, 0, 0).AddYears(1), ((StartDate.DayOfYear == 1 && StartDate.TimeOfDay == TimeSpan.Zero ? new DateTime(StartDate.Year, 1, 1, 0, 0, 0) : new DateTime(StartDate.Year, 1, 1, 0, 0, 0).AddYears(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(365, 0, 0, 0), singleYear, DayLineBrush, 1, true);
         }
 
         /// <summary>
@@ -238,10 +238,13 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
             // place its first label.
             k = 0;            
 
-            // Offsets below zero, which the rounding-down branches produce, are clamped to the
-            // canvas origin.
+            // Offsets below zero, which the rounding-down branches produce, are less than one
+            // step; the cursor moves one step on, so the first line and its date stay together.
             if (curX < 0)
-                curX = 0.0;
+            {
+                curX += unitSize;
+                curDate += timeStep;
+            }
 
             // Jumps the cursor forward whole steps to the first line right of minX, so scrolled
             // calls don't loop over lines already drawn; a line exactly on minX is passed over as
