@@ -19,6 +19,7 @@ namespace Rendario.Infra.LogViewer.Classes
         private Line lineLeft;
         private Line lineRight;
         private Line lineCenter;
+        private double origin;
         
         public double Start {get; private set;}
         public double End { get; private set; }
@@ -80,6 +81,7 @@ namespace Rendario.Infra.LogViewer.Classes
         /// </summary>
         public void SetStart(double X, double sizeY, double offsetY)
         {
+            origin = X;
             Start = X;
             End = X;
             Canvas.SetLeft(lineLeft, X);
@@ -95,15 +97,15 @@ namespace Rendario.Infra.LogViewer.Classes
 
         public void SetEnd(double X, double sizeY, double offsetY)
         {
-            // Negative X is clamped to 0. Start and End only widen: after SetStart(100),
-            // SetEnd(150) gives 100 and 150, and a following SetEnd(80) gives 80 and 150 while the
-            // right marker moves to 80.
+            // Negative X is clamped to 0. Start and End span the SetStart point and X: after
+            // SetStart(100), SetEnd(150) gives 100 and 150, and a following SetEnd(80) gives 80
+            // and 100 while the right marker moves to 80.
             if (X < 0)
             {
                 X = 0;
             }
-            Start = Math.Min(Start, X);
-            End = Math.Max(End, X);
+            Start = Math.Min(origin, X);
+            End = Math.Max(origin, X);
             Canvas.SetTop(lineLeft, -offsetY);
             Canvas.SetTop(lineRight, -offsetY);
             Canvas.SetTop(lineCenter, -(offsetY + sizeY / 2));
