@@ -1002,7 +1002,8 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
             if (e.Key == Key.LeftCtrl)
             {
                 ctrl = false;
-                zoomer.SetVisible(false);
+                if (zoomer != null)
+                    zoomer.SetVisible(false);
                 TimeLine_MouseEnter(null, null);
                 OnResumeAutoRefresh();
             }
