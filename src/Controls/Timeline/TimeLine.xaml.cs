@@ -2416,8 +2416,10 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
                 {
                     timeline.grid.WindowStart = (Double)e.NewValue;
 
-                    timeline.sliderStart.Resize((Double)e.NewValue);
-                    timeline.sliderEnd.Resize(timeline.WindowEnd);
+                    if (timeline.sliderStart != null)
+                        timeline.sliderStart.Resize((Double)e.NewValue);
+                    if (timeline.sliderEnd != null)
+                        timeline.sliderEnd.Resize(timeline.WindowEnd);
 
                     foreach (var t in timeline.timelines)
                     {
