@@ -116,6 +116,8 @@ namespace Rendario.Infra.LogViewer.Classes
 
                         if (position < window)
                             this.rectangle.Width = window - position;
+                        else
+                            this.rectangle.Width = 0;
                     }
                 }
                 this.rectangle.Height = slider.Y1 - slider.Y2;
