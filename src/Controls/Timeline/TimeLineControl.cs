@@ -72,8 +72,8 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
         /// </summary>
         public Double MinimumWidth
         {
-            get { return (double)GetValue(MinWidthProperty); }
-            set { SetValue(MinWidthProperty, value); }
+            get { return (double)GetValue(MinimumWidthProperty); }
+            set { SetValue(MinimumWidthProperty, value); }
         }
 
         /// <summary>
