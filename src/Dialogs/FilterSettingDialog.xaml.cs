@@ -398,11 +398,11 @@ namespace Rendario.Infra.LogViewer.Dialogs
                     }
                     if (window != null)
                         filter.LogFilter.ApplicationMsgFilter = new BinaryExpression(window, BinaryOperator.And, filter.LogFilter.ApplicationMsgFilter, FilterType.Include);
-
-                    filter.UpdateOriginatorsFilters(originatorInclude, originatorExclude);
-                    filter.UpdateSeverityCategoryFilter();
-                    filter.UpdateProcessThreadsFilter(pidsInclude, pidsExclude, tidsInclude, tidsExclude);
                 }
+
+                filter.UpdateOriginatorsFilters(originatorInclude, originatorExclude);
+                filter.UpdateSeverityCategoryFilter();
+                filter.UpdateProcessThreadsFilter(pidsInclude, pidsExclude, tidsInclude, tidsExclude);
             }
             
             this.DialogResult = true;
