@@ -30,6 +30,9 @@ namespace Rendario.Infra.LogViewer
 
         private static string mutexId;
         private static Mutex settingsSaveMutex;
+        // Set while ReadSettings fills an instance, whose setters then save nothing
+        [ThreadStatic]
+        private static bool reading;
         private static string _appSettingsPath;
         private string _highLightFilters = string.Empty;
         private bool _alwaysOnTop = true;
@@ -64,7 +67,8 @@ namespace Rendario.Infra.LogViewer
 
         private void AppConfiguration_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            Save();
+            if (!reading)
+                Save();
         }
         
         protected void OnPropertyChanged(PropertyChangedEventArgs e)
@@ -138,13 +142,18 @@ namespace Rendario.Infra.LogViewer
             }
 
             settingsSaveMutex.WaitOne();
-
-            XmlSerializer ser = new XmlSerializer(typeof(T));
-            using (FileStream file = new FileStream(_appSettingsPath, FileMode.Create, FileAccess.ReadWrite))
+            try
             {
-                ser.Serialize(file, obj);
+                XmlSerializer ser = new XmlSerializer(typeof(T));
+                using (FileStream file = new FileStream(_appSettingsPath, FileMode.Create, FileAccess.ReadWrite))
+                {
+                    ser.Serialize(file, obj);
+                }
             }
-            settingsSaveMutex.ReleaseMutex();
+            finally
+            {
+                settingsSaveMutex.ReleaseMutex();
+            }
         }
 
         static public string BackupSettingsPath
@@ -164,7 +173,15 @@ namespace Rendario.Infra.LogViewer
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.Load(_appSettingsPath);
-                savedSettings = DeserializeFromXml<LogViewerSettings>(xmlDoc.InnerXml);
+                reading = true;
+                try
+                {
+                    savedSettings = DeserializeFromXml<LogViewerSettings>(xmlDoc.InnerXml);
+                }
+                finally
+                {
+                    reading = false;
+                }
             }
                         
             return savedSettings;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -53,6 +54,27 @@ namespace Rendario.Infra.LogViewer.Tests
             new LogViewerSettings().Save();
             Assert.Equal("<LogViewerSettings><refreshFrequency>", File.ReadAllText(LogViewerSettings.BackupSettingsPath));
             Assert.Equal(1u, LogViewerSettings.ReadSettings().RefreshFrequency);
+        }
+
+        [Fact]
+        public void Settings_ReadingLeavesTheFileAsItIs_AndAFailedSaveFreesTheSaveLock()
+        {
+            string config = (string)pathField.GetValue(null);
+            string xml = "<LogViewerSettings><refreshFrequency>7</refreshFrequency><lastPeriodValue>x</lastPeriodValue></LogViewerSettings>";
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, xml);
+            Assert.Throws<InvalidOperationException>(() => LogViewerSettings.ReadSettings());
+            Assert.Equal(xml, File.ReadAllText(config));
+
+            File.Delete(config);
+            Directory.CreateDirectory(config);
+            Assert.Throws<UnauthorizedAccessException>(() => new LogViewerSettings().Save());
+            var saveMutex = (Mutex)typeof(LogViewerSettings).GetField("settingsSaveMutex", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            bool free = false;
+            var other = new Thread(() => { free = saveMutex.WaitOne(0); if (free) saveMutex.ReleaseMutex(); });
+            other.Start();
+            other.Join();
+            Assert.True(free);
         }
     }
 }
