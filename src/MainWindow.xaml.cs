@@ -110,6 +110,7 @@ namespace Rendario.Infra.LogViewer
         catch (InvalidOperationException ex)
         {
           var msg = $"UIUpdater thrown exception in Update: {ex.Message} StackTrace: {ex.StackTrace}";
+          Trace.TraceError(msg);
         }
       }), null);    
     }
@@ -238,7 +239,7 @@ namespace Rendario.Infra.LogViewer
       var listViewItem = logMessagesView.ItemContainerGenerator.ContainerFromIndex(selectedIndex) as ListViewItem;
       var topIndex = Convert.ToInt32(virtualPanel.VerticalOffset);
       var viewportHeight = Convert.ToInt32(virtualPanel.ViewportHeight);
-      var isVisibleInViewPort = topIndex >= selectedIndex && !(selectedIndex > topIndex + viewportHeight);
+      var isVisibleInViewPort = topIndex <= selectedIndex && !(selectedIndex > topIndex + viewportHeight);
 
       if (listViewItem != null && isVisibleInViewPort)
         return listViewItem;
@@ -338,10 +339,11 @@ namespace Rendario.Infra.LogViewer
       if (!dpDate.SelectedDate.HasValue)
         return;
 
-      var atpos = dpDate.SelectedDate.Value.Add(TimeSpan.Parse(tbTime.Text));
+      var atposValid = TimeSpan.TryParse(tbTime.Text, out var time);
+      var atpos = dpDate.SelectedDate.Value.Add(time);
       var offsetBackwardSpan = Helpers.ParseDateTimeOffset(vm.LogViewerSettings.OffsetBackwardValue.ToString(), vm.LogViewerSettings.OffsetBackward);
       var offsetForwardSpan = Helpers.ParseDateTimeOffset(vm.LogViewerSettings.OffsetForwardValue.ToString(), vm.LogViewerSettings.OffsetForward);
-      if (atpos > DateTime.MinValue + offsetBackwardSpan && atpos < DateTime.MaxValue - offsetForwardSpan)
+      if (atposValid && atpos > DateTime.MinValue + offsetBackwardSpan && atpos < DateTime.MaxValue - offsetForwardSpan)
       {
         btTimelineAt.ToolTip = "Sets time filter from " + (atpos - offsetBackwardSpan) + " to " + (atpos + offsetForwardSpan);
       }
@@ -1256,7 +1258,8 @@ namespace Rendario.Infra.LogViewer
 
     private void dpDate_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
     {
-      tmTimeLine.AtPosition = dpDate.SelectedDate.Value.Add(TimeSpan.Parse(tbTime.Text));
+      if (dpDate.SelectedDate.HasValue && TimeSpan.TryParse(tbTime.Text, out var ts))
+        tmTimeLine.AtPosition = dpDate.SelectedDate.Value.Add(ts);
       dateChanged = true;
     }
 
