@@ -195,7 +195,7 @@ namespace Rendario.Infra.LogViewer
             // Create the key gesture for Shift+F2
             KeyGesture kg = new KeyGesture(Key.F2,
                                             ModifierKeys.Shift,
-                                            "F2");
+                                            "Shift+F2");
 
             // Create the shortcut command
             findPrevBookmarkCmd = new RoutedCommand("FindPrevBookmark",

@@ -15,7 +15,7 @@ namespace Rendario.Infra.LogViewer.Dialogs
         {
             var dlg = new SaveFileDialog
             {
-                DefaultExt = ".text",
+                DefaultExt = ".txt",
                 Filter = "Log Files (.txt)|*.txt"
             };
 
