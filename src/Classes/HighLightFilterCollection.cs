@@ -7,6 +7,7 @@ namespace Rendario.Infra.LogViewer.Classes
     using System.Windows.Controls;
     using System.Collections.ObjectModel;
     using System.IO;
+    using System.Runtime.Serialization;
     using System.Runtime.Serialization.Formatters.Binary;
     using System;
 
@@ -137,7 +138,8 @@ namespace Rendario.Infra.LogViewer.Classes
             {
                 AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Full,
                 TypeFormat = System.Runtime.Serialization.Formatters.FormatterTypeStyle.TypesWhenNeeded,
-                FilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full
+                FilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low,
+                Binder = new HighLightFilterBinder()
             };
 
             HighLightFilter[] ret = formatter.Deserialize(ms) as HighLightFilter[];
@@ -161,5 +163,37 @@ namespace Rendario.Infra.LogViewer.Classes
         /// The base style used for comparison.
         /// </summary>
         private Style baseStyle;
+
+        /// <summary>
+        /// Lets Deserialize create only the types that Serialize writes: the filters of this program and
+        /// of the reader, and the arrays, tuples and generic collections of them and of primitives.
+        /// </summary>
+        private sealed class HighLightFilterBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!IsExpected(type))
+                {
+                    throw new SerializationException("Unexpected type in the highlight filters: " + type.FullName);
+                }
+                return type;
+            }
+
+            private static bool IsExpected(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsExpected(type.GetElementType());
+                }
+                if (type.IsGenericType)
+                {
+                    return (type.Namespace == "System.Collections.Generic" || type.FullName.StartsWith("System.Tuple`"))
+                        && type.GetGenericArguments().All(IsExpected);
+                }
+                return type.IsPrimitive || type == typeof(string)
+                    || type.Assembly == typeof(HighLightFilter).Assembly || type.Assembly == typeof(LogFilter).Assembly;
+            }
+        }
     }
 }
