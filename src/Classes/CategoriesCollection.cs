@@ -314,7 +314,7 @@ namespace Rendario.Infra.LogViewer.Classes
                 }
                 else
                 {
-                    catState = true;
+                    catState = null;
                 }
                 cat.UpdateState(catState);
             }

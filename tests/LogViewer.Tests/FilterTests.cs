@@ -49,6 +49,13 @@ namespace Rendario.Infra.LogViewer.Tests
             third.LoggingCategoryMasks.AdjustMask(0, 2048, false);
             third.UpdateSeverityCategoryFilter();
             Assert.Equal(new[] { "b2", "a3", "i4", "i5" }, TestLog.Filtered(manager));
+
+            // A category kept for one severity only shows as mixed (null) over all severities.
+            CategoryMasks masks = third.LoggingCategoryMasks;
+            masks.AdjustMask(4, 2048, true);
+            var states = new CategoriesCollection(LogReaderDataProvider.LoggingCategoryNames, new[] { masks }).BindingSource.Cast<object>().ToDictionary(
+                item => (uint)item.GetType().GetProperty("Id").GetValue(item), item => (bool?)item.GetType().GetProperty("State").GetValue(item));
+            Assert.Equal(new bool?[] { null, true }, new[] { states[2048], states[128] });
         }
 
         [Fact]
