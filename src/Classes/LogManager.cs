@@ -337,7 +337,7 @@ namespace Rendario.Infra.LogViewer.Classes
                     // Reopens the file by name and replaces the entry's LogFile. A saved filter is
                     // copied into FilterSpec for the new LogFile and applied through
                     // ApplyFilterSpec, which nests a second RefreshHelper.
-                    vLogFile.LogFile = LogFileReader.Open(vLogFile.LogFile.FileName);
+                    vLogFile.LogFile = LogFileReader.Open(vLogFile.LogFile.FileName) ?? throw new IOException("The reader could not open the file.");
                     if (deactivated.ContainsKey(vLogFile.LogFile.FileName))
                     {
                         FilterSpec[vLogFile.LogFile] = deactivated[vLogFile.LogFile.FileName];
