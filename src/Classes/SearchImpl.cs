@@ -73,6 +73,7 @@ namespace Rendario.Infra.LogViewer.Classes
             UseRegex = useRegexp;
             SearchDirection = searchDir;
             headers = hdrs;
+            invalidRegex = false;
 
             if (headers.Contains("Message"))
             {
@@ -101,9 +102,9 @@ namespace Rendario.Infra.LogViewer.Classes
                 uint[] selectedSeverities = null;
                 if (useRegexp)
                 {
-                    Regex rx = new Regex(Pattern, (isCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase));
+                    Regex rx = CreateRegex(isCaseSensitive);
                     selectedSeverities = (from x in LogReaderDataProvider.LoggingSeverityNames
-                                          where rx.IsMatch(x.Value)
+                                          where rx != null && rx.IsMatch(x.Value)
                                           select x.Key).ToArray();
                 }
                 else
@@ -130,9 +131,9 @@ namespace Rendario.Infra.LogViewer.Classes
                 uint[] selectedCategories = null;
                 if (useRegexp)
                 {
-                    Regex rx = new Regex(Pattern, (isCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase));
+                    Regex rx = CreateRegex(isCaseSensitive);
                     selectedCategories = (from x in LogReaderDataProvider.LoggingCategoryNames
-                                          where rx.IsMatch(x.Value)
+                                          where rx != null && rx.IsMatch(x.Value)
                                           select x.Key).ToArray();
                 }
                 else
@@ -157,7 +158,13 @@ namespace Rendario.Infra.LogViewer.Classes
                     selectedCategoriesMask = selectedCategoriesMask | value;
                 }
 
+                // Severities found by name keep all their categories, so either column can match.
+                var severityMasks = headers.Contains("Severity") ? filterSeverityCategory.Masks : new Dictionary<uint, uint>();
                 filterSeverityCategory = new SeverityCategoryFilter(LogReaderDataProvider.LoggingSeverityIDs, LogReaderDataProvider.LoggingAllCategoriesMask, selectedCategoriesMask, FilterType.Accept);
+                foreach (var severityMask in severityMasks)
+                {
+                    filterSeverityCategory[severityMask.Key] = severityMask.Value;
+                }
             }
 
             if (headers.Contains("ProcessID"))
@@ -183,6 +190,10 @@ namespace Rendario.Infra.LogViewer.Classes
                 {
                     filterDate.Start = dtStart;
                     filterDate.End = dtEnd;
+                }
+                else
+                {
+                    filterDate.Start = filterDate.End = DateTime.MinValue;
                 }
             }
 
@@ -255,6 +266,23 @@ namespace Rendario.Infra.LogViewer.Classes
             if (lvi != null)
             {
                 scrollProvider.ScrollSelectedMessageIntoView();
+            }
+        }
+
+        /// <summary>
+        /// The regex that the Severity and Category columns match names with, or null with the error kept for Find to report.
+        /// </summary>
+        private Regex CreateRegex(bool isCaseSensitive)
+        {
+            try
+            {
+                return new Regex(Pattern, (isCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase));
+            }
+            catch (ArgumentException ex)
+            {
+                invalidRegex = true;
+                lastRegexErrorMsg = string.Format("Invalid regular expression pattern.\n{0}", ex.Message);
+                return null;
             }
         }
 
