@@ -124,7 +124,9 @@ namespace Rendario.Infra.LogViewer.Classes
     {
      try
      {
-      return System.IO.Directory.EnumerateFiles(System.IO.Path.GetFullPath(dirname), pattern, searchOption);
+      // as with searchOption, but an inaccessible subfolder is skipped instead of ending the enumeration
+      return System.IO.Directory.EnumerateFiles(System.IO.Path.GetFullPath(dirname), pattern, new System.IO.EnumerationOptions
+       { RecurseSubdirectories = searchOption == System.IO.SearchOption.AllDirectories, MatchType = System.IO.MatchType.Win32, AttributesToSkip = 0 });
      }
      catch
      {
@@ -372,6 +374,11 @@ namespace Rendario.Infra.LogViewer.Classes
    // 2. Process custom categories if exist
    const string categoriesToken = "-cat=";
    List<string> categoriesList = ExtractDataForToken(args, categoriesToken);
+   // without -cat the chosen severities show all their categories
+   if (categoriesList.Count == 0)
+   {
+    categoriesList.Add("CAT_ALL");
+   }
 
    foreach (uint sev in severitiesList)
    {

@@ -43,6 +43,7 @@ namespace Rendario.Infra.LogViewer.Tests
         [InlineData("-proc=1200;x", "disk full|all fine")]
         [InlineData("-severity=Error;Warning -cat=CAT_ALL;-CAT_STARTUP;+CAT_PROCESS", "disk full|retry 7")]
         [InlineData("-severity=Error -cat=CAT_PROCESS;-CAT_STARTUP", "disk full")]
+        [InlineData("-severity=Error;Fatal", "disk full|startup error 42|crash 9")]
         [InlineData("-origin=Alpha;Gamma", "disk full|retry 7|all fine")]
         [InlineData("-include=FULL", "disk full")]
         [InlineData(@"-exclude=RegEx:\d", "disk full|all fine")]
