@@ -98,10 +98,11 @@ namespace Rendario.Infra.LogViewer.Classes
             reader.Read();
             LogHeader[] loadedHeader = (ser.Deserialize(reader) as LogHeader[]);
 
-            foreach (LogHeader t in loadedHeader)
+            foreach (LogHeader t in loadedHeader ?? new LogHeader[0])
             {
                 Add(t);
             }
+            reader.ReadEndElement();
         }
 
         #endregion

@@ -47,6 +47,11 @@ namespace Rendario.Infra.LogViewer.Tests
             Assert.Equal(11, LogViewerSettings.ReadSettings().LogMessagesHeader.Count);
 
             string config = (string)pathField.GetValue(null);
+            File.WriteAllText(config, "<LogViewerSettings><LogMessagesHeader><ArrayOfLogHeader><LogHeader><Name>Message</Name></LogHeader>"
+                + "</ArrayOfLogHeader></LogMessagesHeader><refreshFrequency>9</refreshFrequency></LogViewerSettings>");
+            LogViewerSettings headerFirst = LogViewerSettings.ReadSettings();
+            Assert.Equal(new object[] { 1, 9u }, new object[] { headerFirst.LogMessagesHeader.Count, headerFirst.RefreshFrequency });
+
             File.WriteAllText(config, "<LogViewerSettings><refreshFrequency>");
             Assert.Throws<XmlException>(() => LogViewerSettings.ReadSettings());
             LogViewerSettings.BackupSettings();
