@@ -75,7 +75,7 @@ namespace Rendario.Infra.LogViewer.Classes
             var sb = new StringBuilder();
             // Rows are ordered by message time before building, whatever order they came in; each
             // row ends with a newline.
-            foreach (var item in itemsToSave.OrderBy(x => x.Data.DateTime))
+            foreach (var item in itemsToSave.OrderBy(x => x?.Data.DateTime))
             {
                 if (item != null)
                 {

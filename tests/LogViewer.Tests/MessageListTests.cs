@@ -46,6 +46,11 @@ namespace Rendario.Infra.LogViewer.Tests
             LogMessage infra = manager.MessageList[1].Data;
             Assert.Equal(new object[] { MessageType.Log, 2u, "Startup", "Beta", 1300u, 8u, "b.log" },
                 new object[] { infra.MessageType, infra.Severity, infra.Category, infra.Originator, infra.ProcessID, infra.ThreadID, infra.LogFileName });
+
+            // Copying the selected rows gives them in time order, one line each, skipping a null item.
+            var messageColumn = new LogHeaderList { new LogHeader(LogHeaderColumnType.Message, "Message") };
+            Assert.Equal("a3\t" + Environment.NewLine + "b4\t" + Environment.NewLine,
+                LogMessagesSaver.GetSelectedListViewItem(new[] { manager.MessageList[3], null, manager.MessageList[2] }, messageColumn));
         }
 
         [Fact]
