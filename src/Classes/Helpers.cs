@@ -25,10 +25,10 @@ namespace Rendario.Infra.LogViewer.Classes
           totalOffset = int.Parse(value);
           break;
         case 1:
-          totalOffset = int.Parse(value) * 1000;
+          totalOffset = int.Parse(value) * 1000d;
           break;
         case 2:
-          totalOffset = int.Parse(value) * 1000 * 60;
+          totalOffset = int.Parse(value) * 1000d * 60;
           break;
         case 3:
           totalOffset = int.Parse(value) * 1000d * 3600;
@@ -393,7 +393,7 @@ namespace Rendario.Infra.LogViewer.Classes
       if (increment)
         result = Math.Min(result + 1, maxVal);
       else
-        result = Math.Max(result - 1, 0);
+        result = Math.Max(result - 1, minValue);
 
       return result;
     }

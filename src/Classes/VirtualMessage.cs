@@ -119,6 +119,7 @@ namespace Rendario.Infra.LogViewer.Classes
     public void Clear()
     {
       data = null;
+      message = null;
       isBookmarked = false;
       OnPropertyChanged(s_PropertiesChanged);
     }
