@@ -179,8 +179,10 @@ namespace Rendario.Infra.LogViewer.Classes
             {
                 LogReaderDataProvider logData = readerDataProvider.GetProvider();
                 var pids = from t in logData.AllProcessThreadIDs where t.Item2.ToString().Contains(Pattern) select t.Item1;
-                filterProcessThread.ProcessIDs = new HashSet<uint>(pids);
-                filterProcessThread.ProcessThreadIDs = new HashSet<Tuple<uint, uint>>((from t in logData.AllProcessThreadIDs where t.Item2.ToString().Contains(Pattern) select t).ToList());
+                // IDs found by process ID are kept, so either column can match.
+                var processMatches = headers.Contains("ProcessID") ? filterProcessThread.ProcessThreadIDs : new HashSet<Tuple<uint, uint>>();
+                filterProcessThread.ProcessIDs = new HashSet<uint>(pids.Concat(processMatches.Select(t => t.Item1)));
+                filterProcessThread.ProcessThreadIDs = new HashSet<Tuple<uint, uint>>((from t in logData.AllProcessThreadIDs where t.Item2.ToString().Contains(Pattern) select t).Concat(processMatches).ToList());
             }
 
             if (headers.Contains("LogDate"))
