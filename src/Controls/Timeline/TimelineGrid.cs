@@ -126,11 +126,11 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
             // each value is the pixel width of one step: dividing by 3600000 gives one
             // millisecond, by 360000 ten ms, by 36000 a hundred ms, by 3600 one second and by 120
             // thirty seconds; the multiplied values treat a month as 30 days and a year as 365.
-            double singleSecond = UnitSize / 3600000.0;
-            double singleTenthOfASecond = UnitSize / 360000.0;
-            double singleHundredthOfASecond = UnitSize / 36000.0;
-            double singleThousandthOfASecond = UnitSize / 3600.0;
-            double singleMinuteHalfSecond = UnitSize / 120.0;
+            double singleMillisecond = UnitSize / 3600000.0;
+            double singleTenMilliseconds = UnitSize / 360000.0;
+            double singleHundredMilliseconds = UnitSize / 36000.0;
+            double singleSecond = UnitSize / 3600.0;
+            double singleHalfMinute = UnitSize / 120.0;
             double singleMinute = UnitSize / 60;
             double singleQuarterAnHour = UnitSize / 4;
             double singleHalfAnHour = UnitSize / 2;
@@ -141,16 +141,16 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
             double singleMonth = UnitSize * 24 * 30;
             double singleYear = UnitSize * 24 * 365;
 
-            if (singleSecond >= MinimumUnitWidth)
-                DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, StartDate.Millisecond), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, StartDate.Millisecond) - StartDate).TotalHours * UnitSize, new TimeSpan(0, 0, 0, 0, 1), singleSecond, SecondsLineBrush);
-            else if (singleTenthOfASecond >= MinimumUnitWidth)
-                DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, (StartDate.Millisecond / 10) * 10), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, (StartDate.Millisecond / 10) * 10) - StartDate).TotalHours * UnitSize, TimeSpan.FromMilliseconds(10), singleTenthOfASecond, SecondsLineBrush);
-            else if (singleHundredthOfASecond >= MinimumUnitWidth)
-                DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, (StartDate.Millisecond / 100) * 100), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, (StartDate.Millisecond / 100) * 100) - StartDate).TotalHours * UnitSize, TimeSpan.FromMilliseconds(100), singleHundredthOfASecond, SecondsLineBrush);
-            else if (singleThousandthOfASecond >= MinimumUnitWidth)
-                DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second) - StartDate).TotalHours * UnitSize, TimeSpan.FromMilliseconds(1000), singleThousandthOfASecond, SecondsLineBrush);
-            else if (singleMinuteHalfSecond >= MinimumUnitWidth)
-                DrawIncrementLines(grid, StartDate.Second <= 30 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 30) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1), ((StartDate.Second <= 30 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 30) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(0, 0, 30), singleMinuteHalfSecond, SecondsLineBrush);
+            if (singleMillisecond >= MinimumUnitWidth)
+                DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, StartDate.Millisecond), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, StartDate.Millisecond) - StartDate).TotalHours * UnitSize, new TimeSpan(0, 0, 0, 0, 1), singleMillisecond, SecondsLineBrush);
+            else if (singleTenMilliseconds >= MinimumUnitWidth)
+                DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, (StartDate.Millisecond / 10) * 10), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, (StartDate.Millisecond / 10) * 10) - StartDate).TotalHours * UnitSize, TimeSpan.FromMilliseconds(10), singleTenMilliseconds, SecondsLineBrush);
+            else if (singleHundredMilliseconds >= MinimumUnitWidth)
+                DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, (StartDate.Millisecond / 100) * 100), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second, (StartDate.Millisecond / 100) * 100) - StartDate).TotalHours * UnitSize, TimeSpan.FromMilliseconds(100), singleHundredMilliseconds, SecondsLineBrush);
+            else if (singleSecond >= MinimumUnitWidth)
+                DrawIncrementLines(grid, new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second), (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, StartDate.Second) - StartDate).TotalHours * UnitSize, TimeSpan.FromMilliseconds(1000), singleSecond, SecondsLineBrush);
+            else if (singleHalfMinute >= MinimumUnitWidth)
+                DrawIncrementLines(grid, StartDate.Second <= 30 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 30) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1), ((StartDate.Second <= 30 ? new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 30) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(0, 0, 30), singleHalfMinute, SecondsLineBrush);
             else if (singleMinute >= MinimumUnitWidth)
                 DrawIncrementLines(grid, StartDate.Second == 0 ? (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0)) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1), ((StartDate.Second == 0 ? (new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0)) : new DateTime(StartDate.Year, StartDate.Month, StartDate.Day, StartDate.Hour, StartDate.Minute, 0).AddMinutes(1)) - StartDate).TotalHours * UnitSize, new TimeSpan(0, 1, 0), singleMinute, MinuteLineBrush);
             else if (singleQuarterAnHour >= MinimumUnitWidth)
