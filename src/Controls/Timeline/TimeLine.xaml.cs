@@ -838,7 +838,6 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
             if (Cursor == Helpers.CursorGrabbed &&
                 timelines[TimeAxis].IsMouseOver)
             {
-                double mousePosition = Mouse.GetPosition(timeLines).X;
                 double offset = originalPosition.X - Mouse.GetPosition(timeLines).X + timelineHorizontalScroll.HorizontalOffset;
                 timelineHorizontalScroll.ScrollToHorizontalOffset(offset);
                 timelineHorizontalScroll.UpdateLayout();
@@ -848,8 +847,6 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
 
             if (Cursor == Helpers.CursorGrabbed)
             {
-                double mousePositionY = Mouse.GetPosition(timeLines).X;
-
                 //Horizontal dimension
                 double offsetX = originalPosition.X - Mouse.GetPosition(timeLines).X + timelineHorizontalScroll.HorizontalOffset;
                 timelineHorizontalScroll.ScrollToHorizontalOffset(offsetX);
@@ -1659,8 +1656,6 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
 
                     computeWindow = false;
                     timeLines.UpdateLayout();
-
-                    var offset = timelineHorizontalScroll.ExtentWidth * offsetX - timelineHorizontalScroll.ViewportWidth * relX;
 
                     timelineHorizontalScroll.ScrollToHorizontalOffset(timelineHorizontalScroll.ExtentWidth * offsetX - timelineHorizontalScroll.ViewportWidth * relX);
                     timelineHorizontalScroll.UpdateLayout();
