@@ -1562,8 +1562,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
         {
             if (slider == SliderEnum.Start)
             {
-                var ts = ConvertDistanceToTime(sliderStart.GetLeftPosition());
-                var date = new DateTime(ts.Ticks + StartDate.Ticks);
+                var date = new DateTime(ConvertDistanceToTime(sliderStart.GetLeftPosition()).Ticks + StartDate.Ticks);
                 double milis = (SliderStart - date).TotalMilliseconds;
                 if (milis > 500 || milis < -500)
                     SliderStart = date;
@@ -1595,8 +1594,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
                 }
                 catch (ArgumentOutOfRangeException)
                 {
-                    DateTime max = DateTime.MaxValue;
-                    tip = max.ToString("yyyy-M-d HH:mm:ss");
+                    tip = DateTime.MaxValue.ToString("yyyy-M-d HH:mm:ss");
                 }
 
                 if (slider == SliderEnum.Start && sliderStart != null)
@@ -1907,8 +1905,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
         {
             if (isShownEntire)
             {
-                double needed = timelineVisibleWidth / ((Dates.TimelineEnd - Dates.TimelineStart).TotalHours);
-                unitSize = needed;
+                unitSize = timelineVisibleWidth / ((Dates.TimelineEnd - Dates.TimelineStart).TotalHours);
 
                 computeWindow = true;
                 WindowEnd = timelineVisibleWidth;
