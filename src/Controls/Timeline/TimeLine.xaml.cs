@@ -564,7 +564,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
 
         void AddTimeline(String name, TimelineDates dates)
         {
-            var items0 = new List<Tuple<DateTime, DateTime>>
+            var items = new List<Tuple<DateTime, DateTime>>
                          {
                              new Tuple<DateTime, DateTime>(dates.TimelineEnd, dates.TimelineEnd)
                          };
@@ -576,7 +576,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
                 TimelineStart = dates.TimelineStart,
                 Height = HeaderHeight - 1,
                 Background = Brushes.GhostWhite,
-                Items = items0,
+                Items = items,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 MinimumWidth = 0,
                 DrawTimeGrid = true,
