@@ -110,31 +110,31 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
                         if ((m >= n && k == 0) || unitSize >= 4 * MinimumUnitWidth)
                         {
                             // inserted text block
-                            var tb1 = new TextBlock();
+                            var label = new TextBlock();
 
                             if (date)
                             {
-                                tb1.Text = curDate.ToString("yyyy-MM-dd");
+                                label.Text = curDate.ToString("yyyy-MM-dd");
                             }
                             else if (miliseconds)
                             {
-                                tb1.Text = curDate.ToString("HH:mm:ss.fff");
+                                label.Text = curDate.ToString("HH:mm:ss.fff");
                             }
                             else if (seconds)
                             {
-                                tb1.Text = curDate.ToString("HH:mm:ss");
+                                label.Text = curDate.ToString("HH:mm:ss");
                             }
                             else
                             {
-                                tb1.Text = curDate.ToString("HH:mm");
+                                label.Text = curDate.ToString("HH:mm");
                             }
-                            tb1.Foreground = System.Windows.Media.Brushes.Black;
-                            tb1.Background = System.Windows.Media.Brushes.GhostWhite;
-                            grid.Children.Add(tb1);
+                            label.Foreground = System.Windows.Media.Brushes.Black;
+                            label.Background = System.Windows.Media.Brushes.GhostWhite;
+                            grid.Children.Add(label);
                             // Centred on its line; z-index 10 keeps it above the grid lines, which
                             // use 1.
-                            Canvas.SetLeft(tb1, curX - width / 2);
-                            Canvas.SetZIndex(tb1, 10);
+                            Canvas.SetLeft(label, curX - width / 2);
+                            Canvas.SetZIndex(label, 10);
 
 
                             m = 0;
