@@ -142,7 +142,7 @@ namespace Rendario.Infra.LogViewer
       if (current < 0 || current >= count)
         current = Convert.ToInt32(virtualPanel.VerticalOffset);
 
-      listViewItem = (ListViewItem) VisualizeListViewItem(current);
+      listViewItem = VisualizeListViewItem(current);
       if (listViewItem == null)
       {
         e.Handled = true;

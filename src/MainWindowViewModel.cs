@@ -229,7 +229,7 @@ namespace Rendario.Infra.LogViewer
                     LogManager.SetAutoScroll(LogViewerSettings.IsAutoScrollEnabled);
                     break;
                 case nameof(LogViewerSettings.RefreshFrequency):
-                    LogManager.RefreshFrequency = (uint)LogViewerSettings.RefreshFrequency;
+                    LogManager.RefreshFrequency = LogViewerSettings.RefreshFrequency;
                     break;
                 case nameof(LogViewerSettings.SplitFiles):
                     LogManager.SplitFiles = LogViewerSettings.SplitFiles;
