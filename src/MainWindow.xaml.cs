@@ -475,20 +475,17 @@ namespace Rendario.Infra.LogViewer
 
     private DataTemplate CreateSeverityIconTemplate()
     {
-      var t = TryFindResource("SeverityImageTemplate") as DataTemplate;
-      return t;
+      return TryFindResource("SeverityImageTemplate") as DataTemplate;
     }
 
     private DataTemplate CreateBookmarkTemplate()
     {
-      var t = TryFindResource("BookmarkTemplate") as DataTemplate;
-      return t;
+      return TryFindResource("BookmarkTemplate") as DataTemplate;
     }
 
     private DataTemplate CreateFilterTemplate()
     {
-      var t = TryFindResource("FilterTemplate") as DataTemplate;
-      return t;
+      return TryFindResource("FilterTemplate") as DataTemplate;
     }
 
     private void ListViewLogMessageContextMenuOpening(object sender, ContextMenuEventArgs e)
@@ -984,8 +981,7 @@ namespace Rendario.Infra.LogViewer
     {
       UpdateLogHeaderWidth();
       vm.LogViewerSettings.LogMessagesHeader = logHeaders;
-      var hlf = HighLightFilterCollection.Serialize(highLightFilters);
-      vm.LogViewerSettings.HighLightFilters = hlf;
+      vm.LogViewerSettings.HighLightFilters = HighLightFilterCollection.Serialize(highLightFilters);
       vm.LogViewerSettings.Save();
       vm.StopUpdaterThread();
     }
