@@ -1018,8 +1018,8 @@ namespace Rendario.Infra.LogViewer
 
     private void CheckBox_All(object sender, RoutedEventArgs e)
     {
-      var b = (CheckBox)e.Source;
-      var isChecked = b.IsChecked != null && b.IsChecked.Value;
+      var checkBox = (CheckBox)e.Source;
+      var isChecked = checkBox.IsChecked != null && checkBox.IsChecked.Value;
       vm.CheckAllFiles(isChecked, logFilesView.Items.Cast<VirtualLogFile>());
     }
 
