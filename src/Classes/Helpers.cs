@@ -123,15 +123,13 @@ namespace Rendario.Infra.LogViewer.Classes
     // picks random color
     public static Brush PickRandomBrush()
     {
-      Brush result = Brushes.Transparent;
       Random rnd = new Random();
       Type brushesType = typeof(Brushes);
 
       PropertyInfo[] properties = brushesType.GetProperties();
 
       int random = rnd.Next(properties.Length);
-      result = (Brush)properties[random].GetValue(null, null);
-      return result;
+      return (Brush)properties[random].GetValue(null, null);
     }
 
     // picks brush of the color at the given index, creating more colors when needed
@@ -234,8 +232,7 @@ namespace Rendario.Infra.LogViewer.Classes
             break;
         }
       }
-      var result = Color.FromRgb(Clamp((byte)(R * 255.0)), Clamp((byte)(G * 255.0)), Clamp((byte)(B * 255.0)));
-      return result;
+      return Color.FromRgb(Clamp((byte)(R * 255.0)), Clamp((byte)(G * 255.0)), Clamp((byte)(B * 255.0)));
     }
     private static byte Clamp(byte i)
     {
