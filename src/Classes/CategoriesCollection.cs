@@ -127,8 +127,7 @@ namespace Rendario.Infra.LogViewer.Classes
         public static uint GetIDByName(string categoryName)
         {
             var itemKVP = categoryNames.FirstOrDefault(x => x.Value == categoryName);
-            var id = itemKVP.Key;
-            return id;
+            return itemKVP.Key;
         }
 
         public static string FormatCategoryNameWithSuffix(string name, uint id)
