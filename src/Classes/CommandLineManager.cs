@@ -143,8 +143,7 @@ namespace Rendario.Infra.LogViewer.Classes
 
    Func<string, bool> IsDirFullPathValid =
     (dirname) => {
-     bool isValid = (dirname.IndexOfAny(anyOfPattern) == -1) && System.IO.Directory.Exists(dirname);
-     return isValid; 
+     return (dirname.IndexOfAny(anyOfPattern) == -1) && System.IO.Directory.Exists(dirname);
     };
 
    var directoriesCollection = args.Where(IsDirFullPathValid);
