@@ -95,7 +95,7 @@ namespace Rendario.Infra.LogViewer.Classes
             Canvas.SetLeft(this.slider, position);
             if (window >= 0 && this.rectangle != null)
             {
-                if (this.Type == 0)
+                if (this.Type == SliderEnum.Start)
                 {
                     if (position > window)
                     {
