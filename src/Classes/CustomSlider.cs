@@ -59,7 +59,7 @@ namespace Rendario.Infra.LogViewer.Classes
                 
                 // mouse location
                 double mousePosition = (Mouse.GetPosition(panel).Y);
-                int tmpIndex = (int)((Mouse.GetPosition(panel).Y) / size);
+                int tmpIndex = (int)(mousePosition / size);
 
                 if (index != tmpIndex)
                 {
