@@ -165,7 +165,7 @@ namespace Rendario.Infra.LogViewer.Classes
       }
       set
       {
-        HashSet<string> selectedCategories = (HashSet<string>)value;
+        HashSet<string> selectedCategories = value;
 
         if ( (selectedCategories == null) || (selectedCategories.Count == 0) )
         {
