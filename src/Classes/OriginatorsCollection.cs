@@ -165,9 +165,9 @@ namespace Rendario.Infra.LogViewer.Classes
       }
       set
       {
-        HashSet<string> selectedCategories = value;
+        HashSet<string> selectedOriginators = value;
 
-        if ( (selectedCategories == null) || (selectedCategories.Count == 0) )
+        if ( (selectedOriginators == null) || (selectedOriginators.Count == 0) )
         {
           foreach (OriginatorItem origItem in originatorItems)
           {
@@ -178,7 +178,7 @@ namespace Rendario.Infra.LogViewer.Classes
         {
           foreach( OriginatorItem origItem in originatorItems )
           {
-            origItem.State = selectedCategories.Contains(origItem.Originator);
+            origItem.State = selectedOriginators.Contains(origItem.Originator);
           }
         }
       }
