@@ -30,8 +30,7 @@ namespace Rendario.Infra.LogViewer.Classes
             map.Add(brushS, name);
         }
       }
-      var res = brushesNames.Select(item => bc.ConvertFromString(item) as SolidColorBrush);
-      brushesList = res.ToList();
+      brushesList = brushesNames.Select(item => bc.ConvertFromString(item) as SolidColorBrush).ToList();
     }
 
     static List<SolidColorBrush> brushesList;

@@ -10,14 +10,12 @@ namespace Rendario.Infra.LogViewer.Classes
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
       var v = (double)value;
-      var res = 10.065 * System.Math.Log(v);
-      return res;
+      return 10.065 * System.Math.Log(v);
     }
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
       var v = (double)value;
-      var res = System.Math.Exp(v * 0.0993542);
-      return res;
+      return System.Math.Exp(v * 0.0993542);
     }
   }
 }

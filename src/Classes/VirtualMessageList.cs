@@ -96,9 +96,7 @@ namespace Rendario.Infra.LogViewer.Classes
     public LogMessage LoadData(int index)
     {
       // ended up in getting random access to messages files
-      LogMessage tmp = logFileReader.GetMessage(index);
-
-      return tmp;
+      return logFileReader.GetMessage(index);
     }
 
     #region IList<VirtualMessage> Members
