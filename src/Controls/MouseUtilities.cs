@@ -23,7 +23,7 @@ namespace Rendario.Infra.LogViewer.Controls
             GetCursorPos(ref mouse);
             // PointFromScreen works only while the visual is attached to a presentation source;
             // otherwise WPF throws.
-            return relativeTo.PointFromScreen(new Point((double)mouse.X, (double)mouse.Y));
+            return relativeTo.PointFromScreen(new Point(mouse.X, mouse.Y));
         }
 
         /// <summary>
