@@ -77,7 +77,7 @@ namespace Rendario.Infra.LogViewer.Dialogs
             MessageTextFilter mtf = filter.MessageFilter;
             if (mtf != null)
             {
-                sb.AppendFormat("Message includes text '{0}'.", ((RegExpFilter)filter.MessageFilter).Pattern);
+                sb.AppendFormat("Message includes text '{0}'.", filter.MessageFilter.Pattern);
             }
             this.messageSumFilterTb.Text = sb.ToString();
         }
@@ -216,8 +216,8 @@ namespace Rendario.Infra.LogViewer.Dialogs
             else
             {
                 messageTextFltCtrl.Filter.Pattern = "(multiple message filters defined)";
-                messageTextFltCtrl.Filter.UseRegex = ((RegExpFilter)filters.First().MessageFilter).UseRegex;
-                messageTextFltCtrl.Filter.CaseSensitive = ((RegExpFilter)filters.First().MessageFilter).CaseSensitive;
+                messageTextFltCtrl.Filter.UseRegex = filters.First().MessageFilter.UseRegex;
+                messageTextFltCtrl.Filter.CaseSensitive = filters.First().MessageFilter.CaseSensitive;
             }
         }
 
@@ -226,9 +226,9 @@ namespace Rendario.Infra.LogViewer.Dialogs
             tviOriginators.Tag = (Func<TreeViewItem, bool>)ActivateOriginatorsView;
             tviMessageText.Tag = (Func<TreeViewItem, bool>)ActivateMessageTextView;
             tviPidTidRoot.Tag = (Func<TreeViewItem, bool>)ActivateProcessThreadView;
-            AddSeverities(tviLoggingRoot, LogReaderDataProvider.LoggingSeverityNames, (Func<TreeViewItem, bool>)ActivateLoggingCategoriesView);
+            AddSeverities(tviLoggingRoot, LogReaderDataProvider.LoggingSeverityNames, ActivateLoggingCategoriesView);
             if (hasInfraLoggingMessages)
-                AddSeverities(tviInfraRoot, LogReaderDataProvider.InfraSeverityNames, (Func<TreeViewItem, bool>)ActivateInfraCategoriesView);
+                AddSeverities(tviInfraRoot, LogReaderDataProvider.InfraSeverityNames, ActivateInfraCategoriesView);
             
         }
 
