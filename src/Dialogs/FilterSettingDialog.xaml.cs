@@ -92,7 +92,6 @@ namespace Rendario.Infra.LogViewer.Dialogs
                 if(count > 0)
                 {
                     sb.Append("Filter excludes originator(s): ");
-                    string last = seq.Item1.Last();
                     sb.Append(string.Join(",", seq.Item1.ToArray()));
                 }
                 else
@@ -191,12 +190,11 @@ namespace Rendario.Infra.LogViewer.Dialogs
                 FilterExpression msgFlt = ((BinaryExpression)filters[0].LogFilter.ApplicationMsgFilter).Right;
                 if (((BinaryExpression)filters[0].LogFilter.ApplicationMsgFilter).Left is DateTimeFilter)
                     msgFlt = ((BinaryExpression)msgFlt).Right;
-                FilterExpression fltStatement = msgFlt;
-                MessageTextFilter mf = fltStatement as MessageTextFilter;
-                BinaryExpression be = fltStatement as BinaryExpression;
+                MessageTextFilter mf = msgFlt as MessageTextFilter;
+                BinaryExpression be = msgFlt as BinaryExpression;
                 if (mf != null)
                 {
-                    FiltersDataConverter.Load(messageTextFltCtrl.Filter, fltStatement as MessageTextFilter);
+                    FiltersDataConverter.Load(messageTextFltCtrl.Filter, mf);
                 }
                 else if (be != null)
                 {
