@@ -30,15 +30,15 @@ namespace Rendario.Infra.LogViewer.Dialogs
 
         public static string[] ShowOpenOnlineDialog(Window owner, List<string> opened)
         {
-            var filterDailog = new OpenOnlineDialog(opened);
-            filterDailog.Owner = owner;
-            filterDailog.ShowDialog();
-            if ((filterDailog.DialogResult != true))
+            var openOnlineDlg = new OpenOnlineDialog(opened);
+            openOnlineDlg.Owner = owner;
+            openOnlineDlg.ShowDialog();
+            if ((openOnlineDlg.DialogResult != true))
             {
                 return (new string[] { });
             }
 
-            return (filterDailog.SelectedFiles.ToArray());
+            return (openOnlineDlg.SelectedFiles.ToArray());
         }
 
         public static string[] ShowOpenOfflineDialog(string lastUsedDir)
