@@ -565,9 +565,9 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
         void AddTimeline(String name, TimelineDates dates)
         {
             var items = new List<Tuple<DateTime, DateTime>>
-                         {
-                             new Tuple<DateTime, DateTime>(dates.TimelineEnd, dates.TimelineEnd)
-                         };
+                        {
+                            new Tuple<DateTime, DateTime>(dates.TimelineEnd, dates.TimelineEnd)
+                        };
 
             var t = new TimelineTimeControl
             {
@@ -624,7 +624,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
         public void ComputeUnitSizes()
         {
             const int PixelMaximumUnitSize = 7800000;
-            MaxUnitSize = PixelMaximumUnitSize / ((Dates.TimelineEnd - Dates.TimelineStart).TotalHours * 1);
+            MaxUnitSize = PixelMaximumUnitSize / (Dates.TimelineEnd - Dates.TimelineStart).TotalHours;
 
             if (Double.IsInfinity(MaxUnitSize))
                 MaxUnitSize = 10;
@@ -2094,9 +2094,6 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
 
                 var list = new ConcurrentDictionary<String, List<Tuple<DateTime, DateTime>>>();
                 granularity = ConvertDistanceToTime(20, 0);
-
-                //Task parallel library
-                var po = new ParallelOptions{MaxDegreeOfParallelism = 1};
 
                 foreach (var timeline in timelines)
                 {
