@@ -17,7 +17,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
         /// <summary>
         /// The owning control; its Name decides whether this grid draws anything.
         /// </summary>
-        private TimeLineControl sender;
+        private TimeLineControl owner;
 
         /// <summary>
         /// The delimiter line, created on the first DrawDelimiterLine call and afterwards only
@@ -25,9 +25,9 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
         /// </summary>
         public Line Line { get; set; }
 
-        public TimelineTimeGrid(TimeLineControl sender)
+        public TimelineTimeGrid(TimeLineControl owner)
         {
-            this.sender = sender;
+            this.owner = owner;
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
                                                 TimeSpan timeStep, double unitSize, Brush brush, int majorEvery = 0, bool d = false)
         {
             // Any other control gets no drawing and false.
-            if (sender.Name == TimeLine.TimeAxis)
+            if (owner.Name == TimeLine.TimeAxis)
             {
                 if (base.DrawIncrementLines(grid, firstLineDate, firstLineDistance, timeStep, unitSize, brush, majorEvery, d))
                 {
