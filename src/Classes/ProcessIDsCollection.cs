@@ -74,8 +74,8 @@ namespace Rendario.Infra.LogViewer.Classes
       get { return new HashSet<uint>(this.processIDsItems.Where(x => x.HasSelectedState).Select(item => item.ProcessID)); }
       set
       {
-        HashSet<uint> temp = value;
-        if (temp == null || temp.Count == 0)
+        HashSet<uint> selectedProcessIDs = value;
+        if (selectedProcessIDs == null || selectedProcessIDs.Count == 0)
         {
           foreach (ProcessItem item in this.processIDsItems)
           {
@@ -86,7 +86,7 @@ namespace Rendario.Infra.LogViewer.Classes
         {
           foreach (ProcessItem item in this.processIDsItems)
           {
-            item.State = (temp.Contains(item.ProcessID));
+            item.State = (selectedProcessIDs.Contains(item.ProcessID));
           }
         }
       }

@@ -68,8 +68,8 @@ namespace Rendario.Infra.LogViewer.Classes
       get { return new HashSet<Tuple<uint, uint>>(this.threadIDsItems.Where(x => x.HasSelectedState && x.IsEnabled).Select(item => item.ProcessThreadIDs)); }
       set
       {
-        HashSet<Tuple<uint, uint>> temp = value;
-        if (temp == null || temp.Count == 0)
+        HashSet<Tuple<uint, uint>> selectedThreadIDs = value;
+        if (selectedThreadIDs == null || selectedThreadIDs.Count == 0)
         {
           foreach (ThreadItem item in this.threadIDsItems)
           {
@@ -80,7 +80,7 @@ namespace Rendario.Infra.LogViewer.Classes
         {
           foreach (ThreadItem item in this.threadIDsItems)
           {
-            item.State = (temp.Contains(item.ProcessThreadIDs));
+            item.State = (selectedThreadIDs.Contains(item.ProcessThreadIDs));
           }
         }
       }
