@@ -327,11 +327,11 @@ namespace Rendario.Infra.LogViewer
     {
       switch (e.PropertyName)
       {
-        case "EnableHighLightFilters":
+        case LogViewerSettings.EnableHighLightFiltersProperty:
           EnableHightlightFilter();
           break;
 
-        case "AlwaysOnTop":
+        case LogViewerSettings.AlwaysOnTopProperty:
           this.Topmost = vm.LogViewerSettings.AlwaysOnTop;
           break;
       }
