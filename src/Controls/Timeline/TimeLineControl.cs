@@ -135,9 +135,8 @@ namespace Rendario.Infra.LogViewer.Controls.Timeline
                 {
                     control.InitializeItems(e.NewValue as List<Tuple<DateTime, DateTime>>);
                 }
-                catch (ArgumentOutOfRangeException exception)
+                catch (ArgumentOutOfRangeException)
                 {
-                    var message = string.Format("TimeLineControl.OnItemsChanged got exception: {0}", exception.Message);
                 }
             }
         }
